@@ -16,7 +16,7 @@ namespace CyreZo;
 /// </summary>
 internal static class Cloud
 {
-    private const string Api = "https://api.groq.com/openai/v1";
+    private static string Api => Environment.GetEnvironmentVariable("KT_CLOUD_API") ?? "https://api.groq.com/openai/v1";
 
     /// <summary>
     /// One shared client for all calls. The 180-second limit covers a full upload and
@@ -88,7 +88,7 @@ internal static class Cloud
             using var resp = await Http.SendAsync(req, cts.Token);
             if (resp.StatusCode == System.Net.HttpStatusCode.OK) return "ok";
             // 429 means the key was accepted and only throttled, so the test passes.
-            if (resp.StatusCode == System.Net.HttpStatusCode.TooManyRequests) return "ok";
+            if ((int)resp.StatusCode == 429) return "ok";
             if (resp.StatusCode == System.Net.HttpStatusCode.Forbidden) return "denied";
             // Any other non-success below 500, such as 401 or 404, is treated as a refused key.
             return (int)resp.StatusCode >= 500 ? "server" : "key";
