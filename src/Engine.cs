@@ -51,15 +51,13 @@ static class NativeEngine
     /// </summary>
     internal static void Start()
     {
-        // Load THIS app's own copy of kt.dll, never one found by PATH (that would run a different
-        // version's code against this app's types).
-        NativeLibrary.SetDllImportResolver(typeof(NativeEngine).Assembly, (name, _, _) =>
-            name == "kt" ? NativeLibrary.Load(Path.Combine(NativeDir, "kt.dll")) : IntPtr.Zero);
+        // DllImport("kt") loads THIS app's own copy of kt.dll from the exe's folder (Mono: the dllmap
+        // in CyreZo.exe.config), never one found by PATH.
         // The backends load before kt_create, so the engine is created with them in place.
         kt_load_backends(NativeDir);
         // Core events arrive on whatever thread the core uses, so OnEvent handlers must marshal to
         // the UI thread themselves.
-        _keepAlive = (json, _) => { var s = Marshal.PtrToStringUTF8(json) ?? "{}"; OnEvent?.Invoke(s); };
+        _keepAlive = (json, _) => { var s = Utf8(json); OnEvent?.Invoke(s); };
         _engine = kt_create(_keepAlive, IntPtr.Zero);
     }
 
@@ -68,7 +66,16 @@ static class NativeEngine
         // The core owns the returned string; it is copied into a managed string before kt_free
         // releases it in the finally block.
         var p = kt_call(_engine, json);
-        try { return Marshal.PtrToStringUTF8(p) ?? "{}"; } finally { kt_free(p); }
+        try { return Utf8(p); } finally { kt_free(p); }
+    }
+
+    // net48 has no Marshal.PtrToStringUTF8.
+    static unsafe string Utf8(IntPtr p)
+    {
+        if (p == IntPtr.Zero) return "{}";
+        var s = (byte*)p; var n = 0;
+        while (s[n] != 0) n++;
+        return System.Text.Encoding.UTF8.GetString(s, n);
     }
 
     /// <summary>

@@ -328,7 +328,7 @@ sealed class Engines
                     fs.Seek(start, SeekOrigin.Begin);
                 }
 
-                await using var src = await resp.Content.ReadAsStreamAsync(stall.Token);
+                using var src = await resp.Content.ReadAsStreamAsync(stall.Token);
                 long last = 0;
                 while (true)
                 {

@@ -56,8 +56,9 @@ internal sealed class MainForm : Form
         // thread before it is posted.
         NativeEngine.OnEvent = json => BeginInvokeSafe(() => Send(json));
 
-        // engines.json is embedded under web/ with the rest of the page.
-        Engines = new Engines(ReadWeb("/engines.json", out _) is { } d ? Encoding.UTF8.GetString(d) : "{}",
+        // engines.json is embedded under web/ with the rest of the page; KT_ENGINES names a file to read instead.
+        Engines = new Engines(Environment.GetEnvironmentVariable("KT_ENGINES") is { } ef ? File.ReadAllText(ef)
+            : ReadWeb("/engines.json", out _) is { } d ? Encoding.UTF8.GetString(d) : "{}",
             Path.Combine(Program.SelfTestDir ?? Program.Paths.LocalDataDir, "engines"));
         Engines.OnEvent = o => BeginInvokeSafe(() => SendObj(o));
         _recorder.OnLevel = (lvl, secs) => BeginInvokeSafe(() => SendObj(new { evt = "rec", level = lvl, seconds = secs }));
@@ -438,7 +439,7 @@ internal sealed class MainForm : Form
                 _ = Task.Run(() =>
                 {
                     var r = ProjectFile.Read(srcBg, Program.Paths.LocalDataDir);
-                    BeginInvokeSafe(() => Reply(id, r is null ? "{\"error\":\"read\"}" : System.Text.Json.JsonSerializer.Serialize(new { json = r.Value.json, path = srcBg, name = Path.GetFileName(srcBg), note = r.Value.note })));
+                    BeginInvokeSafe(() => Reply(id, r is null ? "{\"error\":\"read\"}" : System.Text.Json.JsonSerializer.Serialize(new { json = r.Value.json, path = srcBg, name = Path.GetFileName(srcBg), audioDir = r.Value.audioDir })));
                 });
                 break;
             }

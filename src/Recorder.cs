@@ -141,7 +141,7 @@ sealed class Recorder
             _frames = 0;
             _paused = false;
             // The ring and filter state are reset under the lock, since LiveWav may be reading.
-            lock (_ringLock) { _ringTotal = 0; _histPos = 0; _phase = 0; Array.Clear(_hist); }  // fresh curve
+            lock (_ringLock) { _ringTotal = 0; _histPos = 0; _phase = 0; Array.Clear(_hist, 0, _hist.Length); }  // fresh curve
             _in.DataAvailable += (_, a) =>
             {
                 var peak = 0;
