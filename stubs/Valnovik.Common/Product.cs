@@ -7,15 +7,16 @@ using System.Text;
 namespace Valnovik.Common;
 
 /// <summary>Names one product; the paths, the instance claim and the installer derive from it.</summary>
-public sealed class ProductInfo(string name, string displayName, string id, string version, string edition, string folderName, string? exeName)
+public sealed class ProductInfo
 {
-    public string Name { get; } = name;
-    public string DisplayName { get; } = displayName;
-    public string Id { get; } = id;                   // lower case, for file names
-    public string Version { get; } = version;
-    public string Edition { get; } = edition;         // "" for the standard edition
-    public string FolderName { get; } = folderName;   // under VALNOVIK and under Programs
-    public string ExeName { get; } = exeName ?? name + ".exe";
+    public string Id { get; }            // lower case, for file names
+    public string Version { get; }
+    public string FolderName { get; }    // under VALNOVIK and under Programs
+    public string ExeName { get; }
+
+    // The display name and the edition name nothing that the program calls.
+    public ProductInfo(string name, string displayName, string id, string version, string edition, string folderName, string? exeName)
+        => (Id, Version, FolderName, ExeName) = (id, version, folderName, exeName ?? name + ".exe");
 }
 
 /// <summary>Where the product keeps its things for the current user; nothing is created here.</summary>
