@@ -152,6 +152,18 @@ public sealed class App : IDisposable
         return path;
     }
 
+    // The stretches of speech that a 3 s Wav holds: tone from 0, 1 and 2 s, each 0.6 s long.
+    internal static void ToneStretches(JsonNode segments)
+    {
+        var segs = segments.AsArray();
+        Assert.Equal(3, segs.Count);
+        for (var i = 0; i < 3; i++)
+        {
+            Assert.InRange((double)segs[i]["start"], i - 0.1, i + 0.1);
+            Assert.InRange((double)segs[i]["end"], i + 0.5, i + 0.7);
+        }
+    }
+
     internal static JsonObject State() => JsonNode.Parse(NativeEngine.Call("{\"cmd\":\"state\"}")) as JsonObject;
 
     internal static void Until(Func<bool> ok, int seconds = 30)

@@ -80,13 +80,7 @@ public sealed class CloudTests(App app, CloudStub stub) : IClassFixture<CloudStu
         var r = app.Call("cloudSend", new { path = (string)c["path"], name = "audio.wav", mime = "audio/wav", model = "whisper-large-v3", language = "fr" });
         Assert.True((bool)r["ok"]);
         Assert.Equal("fr", (string)r["language"]);
-        var segs = r["segments"].AsArray();
-        Assert.Equal(3, segs.Count);
-        for (var i = 0; i < 3; i++)
-        {
-            Assert.InRange((double)segs[i]["start"], i - 0.1, i + 0.1);
-            Assert.InRange((double)segs[i]["end"], i + 0.5, i + 0.7);
-        }
+        App.ToneStretches(r["segments"]);
     }
 
     [Fact]

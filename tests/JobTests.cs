@@ -145,13 +145,7 @@ public class JobTests(App app)
         Assert.True((bool)app.Engine(new { cmd = "transcribe", model = wav, language = "en" })["ok"]);
         var ev = app.Event("transcript", m);
         Assert.Equal("en", (string)ev["language"]);
-        var segs = ev["segments"].AsArray();
-        Assert.Equal(3, segs.Count);
-        for (var i = 0; i < 3; i++)
-        {
-            Assert.InRange((double)segs[i]["start"], i - 0.1, i + 0.1);
-            Assert.InRange((double)segs[i]["end"], i + 0.5, i + 0.7);
-        }
+        App.ToneStretches(ev["segments"]);
         Assert.Equal("{\"ok\":false,\"error\":\"model\"}", app.Engine(new { cmd = "transcribe", model = wav + ".x", language = "en" }).ToJsonString());
     }
 
