@@ -47,6 +47,33 @@ public class JobTests(App app)
     }
 
     [Fact]
+    public void DroppedFilesReachRouteAsCopiesUnderTheirNames()
+    {
+        using var http = new HttpClient();
+        var page = "http://127.0.0.1:" + Environment.GetEnvironmentVariable("KT_PAGE_PORT") + "/__webview/";
+        // As the bridge does: each file up first, then the message naming the numbers they got.
+        JsonObject Drop(params string[] paths)
+        {
+            var m = app.Mark;
+            var numbers = paths.Select(p => http.PostAsync(page + "file?" + Uri.EscapeDataString(Path.GetFileName(p)), new ByteArrayContent(File.ReadAllBytes(p))).Result.Content.ReadAsStringAsync().Result);
+            Assert.True(http.PostAsync(page + "post?" + string.Join(",", numbers), new StringContent("{\"op\":\"dropFiles\"}")).Result.IsSuccessStatusCode);
+            return app.Next(e => (string)e["evt"] is "addFiles" or "openProject", m);
+        }
+
+        string[] wavs = [App.Wav("drop 1.wav", 0.1), App.Wav("drop2.wav", 0.2)];
+        var added = Drop(wavs)["files"].AsArray();
+        Assert.Equal(wavs.Select(Path.GetFileName), added.Select(f => (string)f["name"]));
+        for (var i = 0; i < wavs.Length; i++)
+        {
+            Assert.NotEqual(wavs[i], (string)added[i]["path"]);
+            Assert.Equal(File.ReadAllBytes(wavs[i]), File.ReadAllBytes((string)added[i]["path"]));
+        }
+        var kbtr = Path.Combine(App.Home, "drop.kbtr");
+        File.WriteAllText(kbtr, "x");
+        Assert.EndsWith("drop.kbtr", (string)Drop(wavs[0], kbtr)["path"]);
+    }
+
+    [Fact]
     public void LoadNoteDecodesPartsInOrderAndFailsOnNothingReadable()
     {
         Assert.Equal(["loading decode", "loading analyse", "loaded"], Load(App.Wav("a.wav", 1, 44100, 2), App.Wav("b.wav", 0.5, 16000)));

@@ -5,7 +5,10 @@
 // process group when the control is disposed or the process exits. Endpoints:
 //   GET  /__webview.js      bridge put at the start of <head> of each text/html response: window.chrome.webview,
 //                           and fetch/XHR of https://<host>/... sent here
-//   POST /__webview/post    body = one JSON message -> WebMessageReceived on the UI thread, in order; 204
+//   POST /__webview/file?N  body = a file the page hands on, N = its name (URI-escaped): kept as a copy under
+//                           that name in a fresh folder under the temp directory; answers its number
+//   POST /__webview/post    body = one JSON message -> WebMessageReceived on the UI thread, in order; 204.
+//                           ?n,n,... = the numbers of its files, which become its AdditionalObjects
 //   GET  /__webview/events  Server-Sent Events: PostWebMessageAsJson as "data: <json>\n\n", in order, queued
 //                           while no client is connected; "event: reload" / "event: navigate" (data = URL)
 //   anything else           -> WebResourceRequested (Request.Uri = https://<host> + path?query); none -> 404
@@ -50,7 +53,7 @@ public sealed class CoreWebView2WebResourceRequestedEventArgs : EventArgs
 public sealed class CoreWebView2WebMessageReceivedEventArgs : EventArgs
 {
     public string WebMessageAsJson { get; internal set; }
-    public IReadOnlyList<object> AdditionalObjects { get; } = new object[0];   // a browser hands out no paths
+    public IReadOnlyList<object> AdditionalObjects { get; internal set; } = new object[0];
 }
 public sealed class CoreWebView2NewWindowRequestedEventArgs : EventArgs { public string Uri { get; internal set; } public bool Handled { get; set; } }
 public sealed class CoreWebView2NavigationStartingEventArgs : EventArgs { public string Uri { get; internal set; } public bool Cancel { get; set; } }
@@ -69,6 +72,8 @@ public sealed class CoreWebView2
     readonly BlockingCollection<(bool queue, string frame)> _out = new();
     readonly List<Stream> _clients = [];      // open event streams; the lock for _pending too
     readonly Queue<string> _pending = new();   // frames posted while no client was connected
+    readonly ConcurrentDictionary<string, string> _files = new();   // number -> copy of a file the page handed on
+    int _fileCount;
     TcpListener _listener;
     string _origin = "https://kt.app";
     bool _navigated, _closed;
@@ -154,9 +159,21 @@ public sealed class CoreWebView2
                 for (int got = 0, r; got < body?.Length; got += r) if ((r = inp.Read(body, got, body.Length - got)) <= 0) return;
                 keep = rl[2] == "HTTP/1.1" && Header(h, "Connection").IndexOf("close", StringComparison.OrdinalIgnoreCase) < 0;
                 if (path == "/__webview/events") { c.SendTimeout = 15000; Events(net, inp); return; }
-                if (path == "/__webview/post" && method == "POST")
+                if (path == "/__webview/file" && method == "POST")
                 {
-                    var e = new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = body == null ? "null" : Encoding.UTF8.GetString(body) };
+                    // A browser never tells a page where a file is, so the host gets a copy of it.
+                    var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "CyreZo-drop-" + Guid.NewGuid().ToString("N"))).FullName;
+                    var file = Path.Combine(dir, Path.GetFileName(Uri.UnescapeDataString(target.Substring(path.Length + 1))));
+                    File.WriteAllBytes(file, body ?? new byte[0]);
+                    var number = Interlocked.Increment(ref _fileCount).ToString();
+                    _files[number] = file;
+                    keep = Respond(net, 200, "OK", "Content-Type: text/plain", new MemoryStream(Encoding.ASCII.GetBytes(number)), method, keep);
+                }
+                else if (path == "/__webview/post" && method == "POST")
+                {
+                    var files = target.Substring(path.Length).TrimStart('?').Split([','], StringSplitOptions.RemoveEmptyEntries);
+                    var e = new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = body == null ? "null" : Encoding.UTF8.GetString(body),
+                        AdditionalObjects = files.Select(k => _files.TryRemove(k, out var f) ? new CoreWebView2File { Path = f } : null).Where(f => f != null).ToArray() };
                     OnUi(() => WebMessageReceived?.Invoke(this, e), false);
                     keep = Respond(net, 204, "No Content", "", null, method, keep);
                 }
@@ -285,15 +302,20 @@ public sealed class CoreWebView2
   const xo = XMLHttpRequest.prototype.open;
   XMLHttpRequest.prototype.open = function (m, u, ...r) { return xo.call(this, m, map(u), ...r); };
   let q = Promise.resolve();
-  const post = m => { const b = JSON.stringify(m) ?? 'null';
-    q = q.then(() => f('/__webview/post', { method: 'POST', headers: { 'Content-Type': 'application/json' }, body: b })).catch(e => console.error(e)); };
+  // Files go up first, each as a copy the host numbers; the message then names those numbers.
+  const post = (m, files = []) => { const b = JSON.stringify(m) ?? 'null';
+    q = q.then(async () => { const ns = [];
+      for (const x of files)   // one that can't be read, such as a folder, is left out
+        try { ns.push(await (await f('/__webview/file?' + encodeURIComponent(x.name), { method: 'POST', body: x })).text()); } catch (e) { }
+      return f('/__webview/post' + (ns.length ? '?' + ns.join(',') : ''), { method: 'POST', headers: { 'Content-Type': 'application/json' }, body: b });
+    }).catch(e => console.error(e)); };
   const es = new EventSource('/__webview/events');
   es.onmessage = e => t.dispatchEvent(new MessageEvent('message', { data: JSON.parse(e.data) }));
   es.addEventListener('reload', () => location.reload());
   es.addEventListener('navigate', e => { location.href = e.data; });
   window.chrome ??= {};
   chrome.webview = { addEventListener: t.addEventListener.bind(t), removeEventListener: t.removeEventListener.bind(t),
-    postMessage: post, postMessageWithAdditionalObjects: m => post(m) };
+    postMessage: m => post(m), postMessageWithAdditionalObjects: (m, l) => post(m, Array.from(l ?? []).filter(x => x instanceof File)) };
 })();
 ";
 }
