@@ -1,13 +1,14 @@
 #!/usr/bin/env python3
 """Stands in for the cloud transcription service (Groq's OpenAI-compatible Whisper API) for
-runs and tests on this machine. It recognises no words: in a WAV upload it finds stretches of
-speech by loudness and answers each as "[speech N s, not recognised]".
+runs and tests on this machine. It recognises no words: in the upload (PCM WAV, or what Debian's
+ffmpeg decodes) it finds stretches of speech by loudness and answers each as
+"[speech N s, not recognised]".
 
 Start: python3 stubs/cloud_server.py PORT KEY [BASE]   (BASE defaults to /openai/v1)
 PORT 0 picks a free port; the first stdout line is "listening 127.0.0.1:PORT".
 Point the app at it with KT_CLOUD_API=http://127.0.0.1:PORT/openai/v1
 """
-import array, json, math, operator, re, struct, sys
+import array, json, math, operator, re, struct, subprocess, sys, tempfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 PORT, KEY = int(sys.argv[1]), sys.argv[2]
@@ -45,6 +46,16 @@ def read_wav(b):
     return None
 
 
+def read_other(b):
+    """What ffmpeg decodes (OGG, MP3, M4A, FLAC, WebM...) as 16 kHz mono 16-bit, or None."""
+    with tempfile.NamedTemporaryFile() as f:  # a file, not a pipe: M4A may keep its index at the end
+        f.write(b)
+        f.flush()
+        r = subprocess.run(["ffmpeg", "-v", "error", "-i", f.name, "-f", "s16le", "-ac", "1", "-ar", "16000", "-"],
+                           capture_output=True)
+    return (array.array("h", r.stdout), 32768.0, 16000, 1) if r.returncode == 0 and r.stdout else None
+
+
 def transcribe(wav, language):
     a, scale, rate, ch = wav
     step = max(1, int(rate * FRAME)) * ch
@@ -71,7 +82,7 @@ def transcribe(wav, language):
             segs.append({"id": len(segs), "start": t0, "end": t1,
                          "text": f"[speech {t1 - t0:.1f} s, not recognised]",
                          "no_speech_prob": 0.05, "avg_logprob": -0.5})
-    return {"language": language or "en", "duration": round(dur, 3),
+    return {"language": language or None, "duration": round(dur, 3),
             "text": " ".join(x["text"] for x in segs), "segments": segs}
 
 
@@ -130,9 +141,9 @@ class Handler(BaseHTTPRequestHandler):
         data = form["file"]
         if len(data) > MAX_FILE:
             return self.fail(413, "file exceeds 25 MB")
-        wav = read_wav(data)
+        wav = read_wav(data) or read_other(data)
         if wav is None:
-            return self.fail(400, "unreadable audio (PCM WAV only)")
+            return self.fail(400, "unreadable audio")
         lang = form.get("language", b"").decode("utf-8", "replace").strip()
         self.send(200, transcribe(wav, lang))
 

@@ -86,12 +86,22 @@ public sealed class CloudTests(App app, CloudStub stub) : IClassFixture<CloudStu
     [Fact]
     public void PrepareSendsOneServedFileAsItselfAndElseCoreChunks()
     {
-        var mp3 = Bytes("a.mp3", 1000);
+        // The core's MP3 of a 3 s note goes up as itself and comes back in stretches, in no language named.
+        Api(stub.Api);
+        Cloud.Save(CloudStub.Key);
+        Load(App.Wav("tone.wav", 3));
+        var mp3 = Path.Combine(App.Home, "a.mp3");
+        var m = app.Mark;
+        app.Call("engine", new { cmd = "export", path = mp3, format = "mp3_192" });
+        app.Event("exported", m);
         var opus = Bytes("a.opus", 1000);
         var r = Prepare(Parts(mp3));
         var c = r["chunks"].AsArray().Single();
         Assert.True((bool)r["direct"]);
         Assert.Equal((mp3, 0.0, "audio.mp3", "audio/mpeg"), ((string)c["path"], (double)c["offset"], (string)c["name"], (string)c["mime"]));
+        r = app.Call("cloudSend", new { path = mp3, name = (string)c["name"], mime = (string)c["mime"], model = "whisper-large-v3" });
+        Assert.Equal("", (string)r["language"]);
+        App.ToneStretches(r["segments"]);
         c = Prepare(Parts(opus))["chunks"][0];
         Assert.Equal(("audio.ogg", "audio/ogg"), ((string)c["name"], (string)c["mime"]));
 

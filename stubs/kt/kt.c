@@ -4,7 +4,7 @@
  * linearly), measures peak/RMS/noise floor, plays it through kt_pull, "cleans" it with a simple
  * noise gate set from the measured noise floor, exports MP3 (libmp3lame, 192 kbit/s) or 24-bit
  * WAV, marks stretches of speech by their energy (no words), and writes 16 kHz WAV chunks for the
- * cloud step. The commands and events are those of ../shared/core-commands.md, no others.
+ * cloud step. The commands and events are the ones that src/ sends and reads, no others.
  * Build: gcc -shared -fPIC -O2 -o kt.dll stubs/kt/kt.c -lmp3lame -lpthread -lm */
 #include <errno.h>
 #include <math.h>
