@@ -98,14 +98,14 @@ public sealed class App : IDisposable
     internal JsonObject Event(string name, int from, int seconds = 30) =>
         Next(m => (string)m["evt"] == name || (string)m["event"] == name, from, seconds);
 
-    internal void Post(string json) =>
-        _http.PostAsync(_page + "/__webview/post", new StringContent(json)).Result.EnsureSuccessStatusCode();
+    // As the page posts to the stand-in's listener.
+    internal HttpResponseMessage Post(string path, HttpContent body) => _http.PostAsync(_page + path, body).Result.EnsureSuccessStatusCode();
 
     internal JsonObject Call(string op, object args = null, int seconds = 30)
     {
         var id = Interlocked.Increment(ref _id);
         var from = Mark;
-        Post(new JsonObject { ["op"] = op, ["id"] = id, ["args"] = JsonSerializer.Serialize(args ?? new { }) }.ToJsonString());
+        Post("/__webview/post", new StringContent(new JsonObject { ["op"] = op, ["id"] = id, ["args"] = JsonSerializer.Serialize(args ?? new { }) }.ToJsonString()));
         return (JsonObject)Next(m => (int?)m["id"] == id, from, seconds)["result"];
     }
 

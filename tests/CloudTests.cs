@@ -92,7 +92,7 @@ public sealed class CloudTests(App app, CloudStub stub) : IClassFixture<CloudStu
         Load(App.Wav("tone.wav", 3));
         var mp3 = Path.Combine(App.Home, "a.mp3");
         var m = app.Mark;
-        app.Call("engine", new { cmd = "export", path = mp3, format = "mp3_192" });
+        app.Engine(new { cmd = "export", path = mp3, format = "mp3_192" });
         app.Event("exported", m);
         var opus = Bytes("a.opus", 1000);
         var r = Prepare(Parts(mp3));

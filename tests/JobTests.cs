@@ -49,14 +49,12 @@ public class JobTests(App app)
     [Fact]
     public void DroppedFilesReachRouteAsCopiesUnderTheirNames()
     {
-        using var http = new HttpClient();
-        var page = "http://127.0.0.1:" + Environment.GetEnvironmentVariable("KT_PAGE_PORT") + "/__webview/";
         // As the bridge does: each file up first, then the message naming the numbers they got.
         JsonObject Drop(params string[] paths)
         {
             var m = app.Mark;
-            var numbers = paths.Select(p => http.PostAsync(page + "file?" + Uri.EscapeDataString(Path.GetFileName(p)), new ByteArrayContent(File.ReadAllBytes(p))).Result.Content.ReadAsStringAsync().Result);
-            Assert.True(http.PostAsync(page + "post?" + string.Join(",", numbers), new StringContent("{\"op\":\"dropFiles\"}")).Result.IsSuccessStatusCode);
+            var numbers = paths.Select(p => app.Post("/__webview/file?" + Uri.EscapeDataString(Path.GetFileName(p)), new ByteArrayContent(File.ReadAllBytes(p))).Content.ReadAsStringAsync().Result);
+            app.Post("/__webview/post?" + string.Join(",", numbers), new StringContent("{\"op\":\"dropFiles\"}"));
             return app.Next(e => (string)e["evt"] is "addFiles" or "openProject", m);
         }
 
@@ -101,9 +99,7 @@ public class JobTests(App app)
         var body = new byte[pcm.Length * 4];
         Buffer.BlockCopy(pcm, 0, body, 0, body.Length);
         m = app.Mark;
-        using var http = new HttpClient();
-        var page = "http://127.0.0.1:" + Environment.GetEnvironmentVariable("KT_PAGE_PORT");
-        Assert.True(http.PostAsync(page + "/__pcm", new ByteArrayContent(body)).Result.IsSuccessStatusCode);
+        app.Post("/__pcm", new ByteArrayContent(body));
         app.Event("loaded", m);
         Assert.Equal(0.5, (double)App.State()["duration"], 3);
     }
