@@ -142,6 +142,7 @@ sealed class Recorder
             _paused = false;
             // The ring and filter state are reset under the lock, since LiveWav may be reading.
             lock (_ringLock) { _ringTotal = 0; _histPos = 0; _phase = 0; Array.Clear(_hist, 0, _hist.Length); }  // fresh curve
+            var w = _w;   // this capture's own writer: a late callback of a stopped capture must not reach a newer one
             _in.DataAvailable += (_, a) =>
             {
                 var peak = 0;
@@ -151,14 +152,16 @@ sealed class Recorder
                 {
                     var s = Math.Abs((int)BitConverter.ToInt16(a.Buffer, i)); if (s > peak) peak = s;
                 }
-                if (!_paused && _w != null)
+                // The capture thread can still be here when Stop runs on the UI thread; Stop closes
+                // the writer under the same lock, so a write never meets a closed or replaced one.
+                lock (_ringLock)
+                if (!_paused && _w == w)
                 {
-                    _w.Write(a.Buffer, 0, a.BytesRecorded);
+                    w.Write(a.Buffer, 0, a.BytesRecorded);
                     // Bytes divided by 2 gives frames, for 16-bit mono.
                     _frames += a.BytesRecorded / 2;
-                    lock (_ringLock)
-                        for (var i = 0; i + 1 < a.BytesRecorded; i += 2)
-                            Push(BitConverter.ToInt16(a.Buffer, i) / 32768f);
+                    for (var i = 0; i + 1 < a.BytesRecorded; i += 2)
+                        Push(BitConverter.ToInt16(a.Buffer, i) / 32768f);
                 }
                 // Level updates are limited to about one every 80 ms.
                 if ((DateTime.UtcNow - _last).TotalMilliseconds > 80)
@@ -180,7 +183,7 @@ sealed class Recorder
     {
         try { _in?.StopRecording(); } catch { }
         _in?.Dispose(); _in = null;
-        _w?.Dispose(); _w = null;
+        lock (_ringLock) { _w?.Dispose(); _w = null; }
         var path = _path; _path = null;
         if (path == null) return null;
         // A stop with keep=true still deletes recordings shorter than 0.1 s (4800 frames) and
