@@ -110,7 +110,7 @@ internal sealed class MainForm : Form
         // cancelled.
         c.NavigationStarting += (_, e) => { if (!e.Uri.StartsWith($"https://{Host}/", StringComparison.OrdinalIgnoreCase)) e.Cancel = true; };
         // The page is reloaded after its browser process fails, and it has to send "ready" again.
-        c.ProcessFailed += (_, _) => c.Reload();
+        c.ProcessFailed += (_, _) => { _ready = false; c.Reload(); };
 
         c.Navigate($"https://{Host}/index.html");
         _web.Focus();
@@ -351,8 +351,8 @@ internal sealed class MainForm : Form
                 var mode = (string)args["theme"] ?? "system";
                 // "system" follows the Windows setting for apps, and a missing registry value
                 // means light.
-                bool dark = mode == "dark" || (mode == "system"
-                    && Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize")?.GetValue("AppsUseLightTheme") is int l && l == 0);
+                using var personalize = mode == "system" ? Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize") : null;
+                bool dark = mode == "dark" || (personalize?.GetValue("AppsUseLightTheme") is int l && l == 0);
                 SetDarkTitle(Handle, dark);
                 Reply(id, new { ok = true }); break;
             }

@@ -84,8 +84,8 @@ static class Program
         ProjectFile.RegisterFileType(Environment.ProcessPath ?? "", Path.Combine(dir, "KTDocument.ico"));
         var testForm = new MainForm(null);
         System.Windows.Forms.Application.Run(testForm);
-        // Converted to CRLF because AppendLine may have written plain LF.
-        File.WriteAllText(Path.Combine(SelfTestDir, "selftest-report.txt"), Report.ToString().Replace("\n", "\r\n"));
+        // Converted to CRLF because AppendLine may have written plain LF; lines already in CRLF stay so.
+        File.WriteAllText(Path.Combine(SelfTestDir, "selftest-report.txt"), Report.ToString().Replace("\r\n", "\n").Replace("\n", "\r\n"));
         // ExitCode is set by RunPageSelfTest: 0 for all passing, 1 for any failure.
         return testForm.ExitCode;
     }
