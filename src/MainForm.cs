@@ -246,8 +246,7 @@ internal sealed class MainForm : Form
         // OnResource serves /__file from this path, so only the most recent page decode can be
         // streamed.
         _pageFile = path; _pageName = name;
-        const string op = "decodeInPage";
-        SendObj(new { evt = op, url = $"https://{Host}/__file?t={DateTime.UtcNow.Ticks}", name });
+        SendObj(new { evt = "decodeInPage", url = $"https://{Host}/__file?t={DateTime.UtcNow.Ticks}", name });
     }
 
     void PartDecoded(int ticket, float[] pcm, int ch, double rate)
@@ -340,7 +339,7 @@ internal sealed class MainForm : Form
                 LoadNote(parts, (string)args["name"] ?? "");
                 break;
             }
-            case "recStart": { var e2 = _recorder.Start(); Reply(id, e2 is null ? new { ok = true, error = "" } : new { ok = false, error = e2 }); break; }
+            case "recStart": { var error = _recorder.Start(); Reply(id, error is null ? new { ok = true, error = "" } : new { ok = false, error }); break; }
             case "recPause": _recorder.Pause(true); Reply(id, new { ok = true }); break;
             case "recResume": _recorder.Pause(false); Reply(id, new { ok = true }); break;
             case "recStop": { var path = _recorder.Stop(true); Reply(id, path is null ? "{}" : System.Text.Json.JsonSerializer.Serialize(new { path, name = Path.GetFileName(path) })); break; }
@@ -417,11 +416,10 @@ internal sealed class MainForm : Form
                     target = dlg.FileName;
                 }
                 // Writing a large project must not stall the UI thread
-                var bg = target; var jsonBg = json;
                 _ = Task.Run(() =>
                 {
-                    var ok = ProjectFile.Write(jsonBg, files, bg);
-                    BeginInvokeSafe(() => Reply(id, ok ? System.Text.Json.JsonSerializer.Serialize(new { path = bg, name = Path.GetFileName(bg) }) : "{\"error\":\"write\"}"));
+                    var ok = ProjectFile.Write(json, files, target);
+                    BeginInvokeSafe(() => Reply(id, ok ? System.Text.Json.JsonSerializer.Serialize(new { path = target, name = Path.GetFileName(target) }) : "{\"error\":\"write\"}"));
                 });
                 break;
             }
@@ -435,11 +433,10 @@ internal sealed class MainForm : Form
                     if (dlg.ShowDialog(this) != DialogResult.OK) { Reply(id, "{}"); break; }
                     src = dlg.FileName;
                 }
-                var srcBg = src;
                 _ = Task.Run(() =>
                 {
-                    var r = ProjectFile.Read(srcBg, Program.Paths.LocalDataDir);
-                    BeginInvokeSafe(() => Reply(id, r is null ? "{\"error\":\"read\"}" : System.Text.Json.JsonSerializer.Serialize(new { json = r.Value.json, path = srcBg, name = Path.GetFileName(srcBg), audioDir = r.Value.audioDir })));
+                    var r = ProjectFile.Read(src, Program.Paths.LocalDataDir);
+                    BeginInvokeSafe(() => Reply(id, r is null ? "{\"error\":\"read\"}" : System.Text.Json.JsonSerializer.Serialize(new { json = r.Value.json, path = src, name = Path.GetFileName(src), audioDir = r.Value.audioDir })));
                 });
                 break;
             }
