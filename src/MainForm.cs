@@ -396,7 +396,7 @@ internal sealed class MainForm : Form
                     // text is written as UTF-8 with a byte-order mark.
                     var bytes = b64 is not null
                         ? Convert.FromBase64String((string)b64 ?? "")
-                        : ByteExt.AsSpanConcat(new UTF8Encoding(true).GetPreamble(), Encoding.UTF8.GetBytes((string)args["text"] ?? ""));
+                        : ByteExt.Concat(new UTF8Encoding(true).GetPreamble(), Encoding.UTF8.GetBytes((string)args["text"] ?? ""));
                     File.WriteAllBytes(dlg.FileName, bytes);
                     Reply(id, new { path = dlg.FileName, name = Path.GetFileName(dlg.FileName) });
                 }
